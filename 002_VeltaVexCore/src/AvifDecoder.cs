@@ -32,7 +32,7 @@ public sealed class AvifDecoder : IImageDecoder
         var alpha = file.AlphaFor(item.Id);
         if (alpha != null)
             ApplyAlpha(image, DecodeAlpha(file, alpha), alpha.Premultiplied);
-        return new DecodedImage(Transform(image, item), file.Exif, file.Xmp, hasAlpha: true);
+        return new DecodedImage(Transform(image, item), file.Exif, file.Xmp, hasAlpha: true, displayOriented: true);
     }
 
     // --- decoding ---------------------------------------------------------------

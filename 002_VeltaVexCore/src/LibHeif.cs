@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using VeltaVex.Core.Native;
 
 namespace VeltaVex.Core;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.InteropServices;
 
-namespace VeltaVex.Core;
+namespace VeltaVex.Core.Native;
 
 /// <summary>Finds the native decoders (dav1d, libheif) by their bare names, beside the application
 /// or in a runtimes/&lt;rid&gt;/native directory.</summary>
