@@ -57,7 +57,7 @@ public static class Codecs
 
     public static string MissingMessage(SourceKind kind) => kind switch
     {
-        SourceKind.Heic => "Windows needs the free HEIF Image Extensions and the HEVC Video Extensions to open HEIC photos.",
+        SourceKind.Heif => "Windows needs the free HEIF Image Extensions and the HEVC Video Extensions to open HEIC photos.",
         SourceKind.Avif => "Windows needs the free HEIF Image Extensions and the AV1 Video Extension to open AVIF images.",
         _ => "Windows has no decoder for this file.",
     };

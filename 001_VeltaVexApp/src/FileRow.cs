@@ -108,7 +108,7 @@ public sealed class FileRow : INotifyPropertyChanged
         // Any status not listed here, including unknown future ones, shows as Failed.
         State = outcome.Status switch
         {
-            OutcomeStatus.Done => RowState.Done,
+            OutcomeStatus.Converted => RowState.Done,
             OutcomeStatus.Skipped => RowState.Skipped,
             OutcomeStatus.CodecMissing => RowState.CodecMissing,
             OutcomeStatus.Cancelled => RowState.Cancelled,
@@ -116,7 +116,7 @@ public sealed class FileRow : INotifyPropertyChanged
         };
         // Done rows read like "2.1 MB → 640 KB · JPG"; " · saved as …" is added only when the
         // output's base name differs from the source's, ignoring case, e.g. after a name clash.
-        Detail = outcome.Status == OutcomeStatus.Done
+        Detail = outcome.Status == OutcomeStatus.Converted
             ? $"{Format.Bytes(outcome.InputBytes)} → {Format.Bytes(outcome.OutputBytes)} · {System.IO.Path.GetExtension(outcome.Output ?? "").TrimStart('.').ToUpperInvariant()}"
               + (outcome.Output is { } saved
                  && !string.Equals(System.IO.Path.GetFileNameWithoutExtension(saved), System.IO.Path.GetFileNameWithoutExtension(Path), StringComparison.OrdinalIgnoreCase)
