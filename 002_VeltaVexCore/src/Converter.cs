@@ -17,6 +17,12 @@ public sealed class Converter
     private readonly IReadOnlyList<IImageDecoder> _decoders;
     private readonly IRecycler _recycler;
 
+    /// <summary>
+    /// File.Move on Linux checks for the target and then renames, so two files of one batch
+    /// could both pass the check; moving one at a time keeps a taken name from being replaced.
+    /// </summary>
+    private static readonly Lock MoveLock = new();
+
     public Converter(IReadOnlyList<IImageDecoder> decoders, IRecycler recycler)
     {
         _decoders = decoders;
@@ -183,14 +189,15 @@ public sealed class Converter
             var target = OutputNaming.Resolve(source, outputFormat, options.Mode, options.OutputFolder);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
-            // Write to a temporary file and rename. A crash never leaves a half-written .jpg.
-            var temp = Path.Combine(Path.GetDirectoryName(target)!, $".{Path.GetFileName(target)}.{Environment.ProcessId}.part");
+            // Write to a temporary file and rename. A crash never leaves a half-written .jpg. The
+            // Guid keeps two files of one batch that resolved to the same target off each other's temp.
+            var temp = Path.Combine(Path.GetDirectoryName(target)!, $".{Path.GetFileName(target)}.{Environment.ProcessId}.{Guid.NewGuid():N}.part");
             try
             {
                 File.WriteAllBytes(temp, encoded);
                 // With overwrite false, a target that appeared meanwhile makes the move throw an
                 // IOException, which ends as Failed rather than replacing that file.
-                File.Move(temp, target, overwrite: false);
+                lock (MoveLock) File.Move(temp, target, overwrite: false);
             }
             finally
             {

@@ -24,9 +24,9 @@ public sealed class ConverterTests : IDisposable
     private Converter NewConverter(IRecycler? recycler = null) =>
         new([new AvifDecoder(), new HeifDecoder(), new WebPDecoder()], recycler ?? new ListRecycler(_recycled));
 
-    private string Fixture(string name)
+    private string Fixture(string name, string? copyName = null)
     {
-        var path = Path.Combine(_dir, name);
+        var path = Path.Combine(_dir, copyName ?? name);
         File.Copy(Path.Combine(AppContext.BaseDirectory, "Fixtures", name), path);
         return path;
     }
@@ -245,6 +245,28 @@ public sealed class ConverterTests : IDisposable
         Assert.Equal(4, reported.Count);
         Assert.All(cancelled, o => Assert.Equal(OutcomeStatus.Cancelled, o.Status));
         Assert.Equal(inputs.Select(i => i.Path), cancelled.Select(o => o.Source));
+    }
+
+    [Fact]
+    public async Task SameNamedFilesOfOneBatchEachKeepTheirOwnPicture()
+    {
+        var inputs = Enumerable.Range(0, 40).SelectMany(n => new[]
+        {
+            new ScannedInput(Fixture("opaque.heic", $"p{n}.heic"), SourceKind.Heif),
+            new ScannedInput(Fixture("rotated.avif", $"p{n}.avif"), SourceKind.Avif),
+        }).ToList();
+
+        var outcomes = await new Converter([new AvifDecoder(), new HeifDecoder()], new ListRecycler(_recycled)) { MaxParallelism = 8 }
+            .ConvertManyAsync(inputs, new ConversionOptions(), null, CancellationToken.None);
+
+        // Each pair ends with at least one Converted file; the other may find its name taken.
+        Assert.True(outcomes.Count(o => o.Status == OutcomeStatus.Converted) >= 40);
+        Assert.All(outcomes, o => Assert.DoesNotContain(".part", o.Message ?? ""));
+        foreach (var outcome in outcomes.Where(o => o.Status == OutcomeStatus.Converted))
+        {
+            using var bitmap = SKBitmap.Decode(outcome.Output);
+            Assert.Equal(outcome.Kind == SourceKind.Heif ? (40, 30) : (30, 40), (bitmap.Width, bitmap.Height));
+        }
     }
 
     [Fact]
