@@ -30,8 +30,17 @@ public sealed class AvifDecoder : IImageDecoder
         SKBitmap image = DecodeColour(file, item);
         // Alpha is applied after the colour decode and changes that bitmap in place.
         var alpha = file.AlphaFor(item.Id);
-        if (alpha != null)
-            ApplyAlpha(image, DecodeAlpha(file, alpha), alpha.Premultiplied);
+        try
+        {
+            if (alpha != null)
+                ApplyAlpha(image, DecodeAlpha(file, alpha), alpha.Premultiplied);
+        }
+        catch
+        {
+            // A failed or mismatched alpha plane releases the colour bitmap, which nothing else holds.
+            image.Dispose();
+            throw;
+        }
         return new DecodedImage(Transform(image, item), file.Exif, file.Xmp, hasAlpha: true, displayOriented: true);
     }
 

@@ -162,6 +162,15 @@ public sealed class ConverterTests : IDisposable
     }
 
     [Fact]
+    public void ExifTextWhoseOffsetRunsPastTheIntRangeReadsAsAbsent()
+    {
+        // IFD 0 holds one Make entry: ASCII, 10 bytes, stored at offset 0x7FFFFFF8.
+        byte[] tiff = [.. "II*\0"u8, 8, 0, 0, 0, 1, 0, 0x0F, 0x01, 2, 0, 10, 0, 0, 0, 0xF8, 0xFF, 0xFF, 0x7F, 0, 0, 0, 0];
+
+        Assert.Null(Exif.GetAscii(tiff, Exif.TagMake));
+    }
+
+    [Fact]
     public void FolderModeWritesIntoTheFolderAndFailsWithoutOne()
     {
         var folder = Path.Combine(_dir, "out", "nested");
