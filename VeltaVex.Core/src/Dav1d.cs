@@ -143,7 +143,7 @@ public static class Dav1d
             Data data = default;
             var buffer = dav1d_data_create(&data, (nuint)obus.Length);
             // A null buffer leaves data empty, so the finally block below does not unref it.
-            if (buffer == (byte*)0)
+            if (buffer == null)
             {
                 throw new OutOfMemoryException("dav1d could not allocate the input buffer");
             }

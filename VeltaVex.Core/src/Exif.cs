@@ -101,7 +101,7 @@ public static class Exif
         var length = (int)Math.Min(e.Count, tiff.Length);
         // ASCII values of up to 4 bytes sit inline in the entry; longer ones are stored at the
         // offset held there.
-        var at = (int)(length <= 4 ? e.ValueField : (int)U32(tiff, e.ValueField, be));
+        var at = length <= 4 ? e.ValueField : (int)U32(tiff, e.ValueField, be);
         // Compared as at > Length - length so an offset near int.MaxValue cannot overflow the sum.
         if (at < 0 || at > tiff.Length - length) return null;
         return Encoding.ASCII.GetString(tiff, at, length).TrimEnd('\0').Trim();
