@@ -99,7 +99,7 @@ public sealed class AvifFile
                 foreach (var (index, essential) in assoc)
                     if (index >= 1 && index <= props.Count)
                         Apply(item, span, props[index - 1]);
-            if (info.Type == "Exif" && exif is null) exif ??= TiffFromExifItem(item.Payload);
+            if (info.Type == "Exif" && exif is null) exif = TiffFromExifItem(item.Payload);
             else if (info.Type == "mime" && xmp == null && info.ContentType.Contains("rdf+xml", StringComparison.OrdinalIgnoreCase)) xmp = item.Payload;
             items[id] = item;
         }

@@ -311,7 +311,7 @@ public sealed class Converter
                 case 6: canvas.Translate(width, 0); canvas.RotateDegrees(90); break;
                 case 7:
                     canvas.Translate(width, height); canvas.RotateDegrees(270); canvas.Scale(1, -1);
-                    canvas.Translate(0, 0); break;
+                    break;
                 case 8: canvas.Translate(0, height); canvas.RotateDegrees(270); break;
             }
             // Nearest sampling with whole-pixel turns moves pixels without resampling or blurring
